@@ -9,7 +9,7 @@ using Valve.VR;
 
 namespace Fenrovex
 {
-  class OpenVRInputManager
+  public class OpenVRInputManager
   {
     /// <summary>
     /// Pack = 1 with sequential layout fixes the shared-memory layout at 8 + 18 * 4 = 80 bytes with
