@@ -320,7 +320,8 @@ namespace Valve.VR
 			{ "/skeleton/hand/left", SimulatedRig.leftHand },
 			{ "/skeleton/hand/right", SimulatedRig.rightHand },
 		};
-		readonly Dictionary<SimulatedHand, SimulatedHand> _snapshot = new Dictionary<SimulatedHand, SimulatedHand>();
+		// Each hand as it was at the last UpdateActionState, by skeleton path.
+		readonly Dictionary<string, SimulatedHand> _snapshot = new Dictionary<string, SimulatedHand>();
 
 		internal CVRInput() { }
 
@@ -369,8 +370,8 @@ namespace Valve.VR
 			if(pSets.Length == 0 || pSets.Any(s => s.ulActionSet < 1 || s.ulActionSet > (ulong)_manifest.action_sets.Length)) {
 				return EVRInputError.InvalidHandle;
 			}
-			foreach(var hand in _handsBySkeleton.Values) {
-				_snapshot[hand] = new SimulatedHand { active = hand.active, summary = hand.summary };
+			foreach(var hand in _handsBySkeleton) {
+				_snapshot[hand.Key] = new SimulatedHand { active = hand.Value.active, summary = hand.Value.summary };
 			}
 			return EVRInputError.None;
 		}
@@ -404,7 +405,7 @@ namespace Valve.VR
 				return false;
 			}
 			var entry = _manifest.actions[action - actionHandleBase - 1];
-			return entry.type == "skeleton" && _handsBySkeleton.TryGetValue(entry.skeleton ?? "", out var live) && _snapshot.TryGetValue(live, out hand);
+			return entry.type == "skeleton" && _snapshot.TryGetValue(entry.skeleton ?? "", out hand);
 		}
 	}
 }
