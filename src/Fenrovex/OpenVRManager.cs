@@ -531,6 +531,9 @@ namespace Fenrovex
 			if(_instance == this) {
 				_instance = null;
 			}
+			// Disposed already, so the finalizer must not run later and mark the application as
+			// quitting.
+			GC.SuppressFinalize(this);
 		}
 
 		public bool Init()
@@ -779,7 +782,9 @@ namespace Fenrovex
 					using(var accessor = _memoryMappedFile.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Write)) {
 						// Copies all maxTrackedDevice slots, including empty ones whose result is
 						// zero.
-						accessor.WriteArray(0, trackedDeviceData, 0, maxTrackedDevice);
+						lock(trackedDeviceData) {
+							accessor.WriteArray(0, trackedDeviceData, 0, maxTrackedDevice);
+						}
 					}
 				}
 			}

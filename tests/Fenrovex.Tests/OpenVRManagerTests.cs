@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Valve.VR;
 using Xunit;
 
@@ -31,6 +32,23 @@ namespace Fenrovex.Tests
 
             Assert.Equal(started, manager.Init());
             Assert.Equal(started, manager.isReady);
+        }
+
+        [Fact]
+        public void Dispose_LeavesTheSingletonToBeBuiltAgain()
+        {
+            DisposeFreshInstance();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            Assert.NotNull(OpenVRManager.instance);
+            Assert.True(Rig.Start().isReady);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void DisposeFreshInstance()
+        {
+            OpenVRManager.instance.Dispose();
         }
 
         [Fact]

@@ -17,11 +17,7 @@ namespace Fenrovex.Tests
         public static void Reset()
         {
             SimulatedRig.Reset();
-            var old = OpenVRManager.instance;
-            // Its finalizer would mark the application as quitting, after which the singleton
-            // is never built again.
-            GC.SuppressFinalize(old);
-            old.Dispose();
+            OpenVRManager.instance.Dispose();
         }
 
         public static SimulatedDevice Add(uint index, ETrackedDeviceClass deviceClass, string serial, ETrackedControllerRole role = ETrackedControllerRole.Invalid)
