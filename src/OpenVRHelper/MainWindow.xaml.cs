@@ -164,23 +164,23 @@ namespace OpenVRHelper
             float wy = w * y;
             float wz = w * z;
 
-            float m00 = 1.0f - 2.0f * sqy - 2.0f * sqz; float m01 = 2.0f * xy + 2.0f * wz; float m02 = 2.0f * xy - 2.0f * wz;
+            float m00 = 1.0f - 2.0f * sqy - 2.0f * sqz; float m01 = 2.0f * xy + 2.0f * wz; float m02 = 2.0f * xz - 2.0f * wy;
             float m11 = 1.0f - 2.0f * sqx - 2.0f * sqz;
             float m20 = 2.0f * xz + 2.0f * wy; float m21 = 2.0f * yz - 2.0f * wx; float m22 = 1.0f - 2.0f * sqx - 2.0f * sqy;
 
             float rx, ry, rz;
-            // When m21 is ±1 the pitch is ±90 degrees and yaw and roll collapse into one axis. Yaw
+            // When m21 is ±1 the pitch is ∓90 degrees and yaw and roll collapse into one axis. Yaw
             // is fixed at 0 and the whole turn goes into Z, because the Atan2 pair used below
             // would be near (0,0) and unstable.
             if (Math.Abs(m21 - 1.0f) < 0.000001f)
             {
-                rx = (float)(Math.PI / 2.0f);
+                rx = (float)(-(Math.PI / 2.0f));
                 ry = 0.0f;
-                rz = (float)Math.Atan2(m02, m00);
+                rz = (float)Math.Atan2(-m02, m00);
             }
             else if (Math.Abs(m21 + 1.0f) < 0.000001f)
             {
-                rx = (float)(-(Math.PI / 2.0f));
+                rx = (float)(Math.PI / 2.0f);
                 ry = 0.0f;
                 rz = (float)Math.Atan2(m02, m00);
             }
