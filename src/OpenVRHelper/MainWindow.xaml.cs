@@ -207,15 +207,14 @@ namespace OpenVRHelper
         /// </summary>
         private void MainThread()
         {
-            // t2, t3 and t4 are the next due times in TickCount milliseconds for the game check,
-            // the redraw and the input update. Each fires when t passes it, and is then pushed
-            // forward.
-            int t = Environment.TickCount;
-            int t2 = t;
-            int t3 = t;
-            // f is true only on loop passes that should redraw the window.
-            bool f = false;
-            int t4 = t;
+            // The next* values are due times in TickCount milliseconds. Each fires when now passes
+            // it, and is then pushed forward.
+            int now = Environment.TickCount;
+            int nextGameCheck = now;
+            int nextRedraw = now;
+            // redraw is true only on loop passes that should redraw the window.
+            bool redraw = false;
+            int nextInputUpdate = now;
 
             // Lets the constructor finish InitializeComponent before this thread touches the
             // window.
@@ -241,13 +240,13 @@ namespace OpenVRHelper
                 // スリープ
                 Thread.Sleep(5);
 
-                t = Environment.TickCount;
+                now = Environment.TickCount;
 
                 // ビートセーバ
-                if (beatSaber && t > t2)
+                if (beatSaber && now > nextGameCheck)
                 {
                     // The game window is looked up at most once per second, not every 5 ms pass.
-                    t2 = t + 1000;
+                    nextGameCheck = now + 1000;
 
                     // ビートセーバ無い
                     if (FindBeatSaberWindow() == IntPtr.Zero)
@@ -263,19 +262,19 @@ namespace OpenVRHelper
                 if (isVisible)
                 {
                     // 10FPS
-                    f = t > t3;
-                    if (f)
+                    redraw = now > nextRedraw;
+                    if (redraw)
                     {
                         // 100 ms between redraws gives about 10 updates per second. Shared memory
                         // is still written on every pass.
-                        t3 = t + 100;
+                        nextRedraw = now + 100;
                     }
                 }
                 else
                 {
                     // While the window is hidden, redraws are skipped and no Dispatcher calls are
                     // made.
-                    f = false;
+                    redraw = false;
                 }
 
                 // TrackedDevicePoseデータ
@@ -289,11 +288,11 @@ namespace OpenVRHelper
                     }
 
                     // 画面描画
-                    if (f)
+                    if (redraw)
                     {
                         // Counts how many "Other" rows have been filled on this redraw. Only five
                         // rows exist, so a sixth and later device are skipped.
-                        int left = 0;
+                        int otherCount = 0;
 
                         foreach (var data in OpenVRManager.instance.trackedDeviceData)
                         {
@@ -355,7 +354,7 @@ namespace OpenVRHelper
                             }
 
                             // その他のデバイス
-                            else if(left == 0)
+                            else if(otherCount == 0)
                             {
                                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate
                                 {
@@ -369,9 +368,9 @@ namespace OpenVRHelper
                                     OtherRotationY1.Text = $"{angles.Item2:F1}";
                                     OtherRotationZ1.Text = $"{angles.Item3:F1}";
                                 }));
-                                left += 1;
+                                otherCount += 1;
                             }
-                            else if (left == 1)
+                            else if (otherCount == 1)
                             {
                                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate
                                 {
@@ -385,9 +384,9 @@ namespace OpenVRHelper
                                     OtherRotationY2.Text = $"{angles.Item2:F1}";
                                     OtherRotationZ2.Text = $"{angles.Item3:F1}";
                                 }));
-                                left += 1;
+                                otherCount += 1;
                             }
-                            else if (left == 2)
+                            else if (otherCount == 2)
                             {
                                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate
                                 {
@@ -401,9 +400,9 @@ namespace OpenVRHelper
                                     OtherRotationY3.Text = $"{angles.Item2:F1}";
                                     OtherRotationZ3.Text = $"{angles.Item3:F1}";
                                 }));
-                                left += 1;
+                                otherCount += 1;
                             }
-                            else if (left == 3)
+                            else if (otherCount == 3)
                             {
                                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate
                                 {
@@ -417,9 +416,9 @@ namespace OpenVRHelper
                                     OtherRotationY4.Text = $"{angles.Item2:F1}";
                                     OtherRotationZ4.Text = $"{angles.Item3:F1}";
                                 }));
-                                left += 1;
+                                otherCount += 1;
                             }
-                            else if (left == 4)
+                            else if (otherCount == 4)
                             {
                                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(delegate
                                 {
@@ -433,7 +432,7 @@ namespace OpenVRHelper
                                     OtherRotationY5.Text = $"{angles.Item2:F1}";
                                     OtherRotationZ5.Text = $"{angles.Item3:F1}";
                                 }));
-                                left += 1;
+                                otherCount += 1;
                             }
                         }
                     }
@@ -443,10 +442,10 @@ namespace OpenVRHelper
                 if (inputSkeletalActionData)
                 {
                     // OpenVRInputManager更新
-                    if (t > t4)
+                    if (now > nextInputUpdate)
                     {
                         // 100FPS
-                        t4 = t + 10;
+                        nextInputUpdate = now + 10;
 
                         if (OpenVRInputManager.instance.ManualUpdate())
                         {
@@ -455,7 +454,7 @@ namespace OpenVRHelper
                     }
 
                     // 画面描画
-                    if (f)
+                    if (redraw)
                     {
                         // Left and right hands go in two separate UI calls. The values are read
                         // from summaryData on the UI thread when each call runs.
